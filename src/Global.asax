@@ -1,0 +1,1 @@
+<%@ Application Inherits="track.Global" Language="C#" %>
