@@ -21,6 +21,10 @@ namespace track
 			MessageDirectorys = root + "\\" + ConfigurationManager.AppSettings["MessageDirectorys"];
 			Ip2Country = new Ip2Country(root + "\\App_Data\\ip-to-country.csv");
 			Mime[".txt"] = "text/plain";
+			OleDbConnection connection = new OleDbConnection(ConfigurationManager.ConnectionStrings["track"].ConnectionString);
+			connection.Open();
+			TrackingService.Connection = connection;
+			TrackRedirectPage.Connection = connection;
 		}
 
 		public static string GetLinkFileName(int messageID, string link)

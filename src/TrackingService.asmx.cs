@@ -63,7 +63,18 @@ namespace track
 		[WebMethod]
 		public int CreateAccount()
 		{
-			return 1;
+			if(olecmdCreate == null)
+			{
+				olecmdCreate = new OleDbCommand ("INSERT INTO Account (LastAccessed) VALUES (?)", Connection);
+				olecmdCreate.Parameters.Add("LastAccessed" ,OleDbType.Date);
+			}
+
+			lock(Connection)
+			{
+				olecmdCreate.Parameters["LastAccessed"].Value=DateTime.Now;
+				olecmdCreate.ExecuteNonQuery();
+				return GetLastID();
+			}
 		}
 
 		[WebMethod]

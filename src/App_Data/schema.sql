@@ -1,0 +1,2 @@
+CREATE TABLE Account (ID INTEGER PRIMARY KEY, RegKey TEXT, RegDate TEXT, Version TEXT, OS TEXT, Net TEXT, IE TEXT, MDAC TEXT, Jet TEXT, LastAccessed TEXT);
+CREATE TABLE Track (ClientID INTEGER, MessageID INTEGER, Email TEXT, Type TEXT, Unsubscribed INTEGER);
