@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Data;
 using System.IO;
 using System.Web;
@@ -80,7 +81,7 @@ namespace track
 		[WebMethod]
 		public string GetDomain()
 		{
-			return "";
+			return ConfigurationManager.AppSettings["Domain"];
 		}
 
 		[WebMethod]

@@ -52,10 +52,16 @@ public class Site : IDisposable
 
 	public static string Text(HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
 
-	public XElement Post(string method, params (string, object)[] args)
+	public HttpResponseMessage Send(string method, params (string, object)[] args)
 	{
 		var form = args.Select(a => new KeyValuePair<string, string>(a.Item1, a.Item2.ToString()));
-		var response = http.PostAsync("TrackingService.asmx/" + method, new FormUrlEncodedContent(form)).Result;
+		return http.PostAsync("TrackingService.asmx/" + method, new FormUrlEncodedContent(form)).Result;
+	}
+
+	// Calls a method of the web service with HTTP POST, as the client may, and reads its XML answer.
+	public XElement Post(string method, params (string, object)[] args)
+	{
+		var response = Send(method, args);
 		var text = Text(response);
 		Assert.True(response.IsSuccessStatusCode, text);
 		return text == "" ? null : XElement.Parse(text);
