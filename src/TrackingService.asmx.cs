@@ -250,7 +250,7 @@ namespace track
 		{
 			int count = 0;
 			DirectoryInfo dir = new DirectoryInfo(messageDirectory);
-			FileInfo[] Files = dir.GetFiles();
+			FileInfo[] Files = dir.Exists ? dir.GetFiles() : new FileInfo[0];
 			for (int i = 0; i < Files.Length; i++)
 			{
 				if(Files[i].Name != "open.txt" && Files[i].Name != "unsubscribe.txt")

@@ -46,7 +46,11 @@ public class ReportTests
 	}
 
 	[Fact]
-	public void StatisticsCountOpensClicksAndUnsubscribes() => Assert.Equal(new[] { 2, 3, 1 }, Statistics(Record()));
+	public void StatisticsCountOpensClicksAndUnsubscribes()
+	{
+		Assert.Equal(new[] { 2, 3, 1 }, Statistics(Record()));
+		Assert.Equal(new[] { 0, 0, 0 }, Statistics(Site.NewMessage()));	// a message with no folder yet
+	}
 
 	[Fact]
 	public void ReportsPageTheTrackingLines()
