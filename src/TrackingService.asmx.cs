@@ -331,7 +331,7 @@ namespace track
 				{
 					string s;
 					StreamReader SR=new StreamReader(fileName);
-					while((s=SR.ReadLine())!=null && cont <= top + startId)
+					while((s=SR.ReadLine())!=null && cont < top + startId)
 					{
 						try
 						{
