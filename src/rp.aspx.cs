@@ -33,6 +33,7 @@ namespace track
 				if(ID==0 || c==0 || m==0 || t==null || "1-2-3".IndexOf(t)==-1 || email==null)
 				{
 					Log.Write(Request.UserHostAddress + "\tbad request to rp.aspx: " + qs);
+					return;
 				}
 				string url = string.Empty;
 				if(t=="2")
