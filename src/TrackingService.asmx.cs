@@ -223,12 +223,14 @@ namespace track
 	           
 				if(File.Exists(fileName))
 				{
-					StreamReader SR=new StreamReader(fileName);
-					while((s=SR.ReadLine())!=null)
+					using(StreamReader SR=new StreamReader(fileName))
 					{
-						emails[i++] = s.Split(new char[]{'\t'})[1];
+						while((s=SR.ReadLine())!=null)
+						{
+							emails[i++] = s.Split(new char[]{'\t'})[1];
+						}
+						SR.Close();
 					}
-					SR.Close();
 				}
 				
 			}
@@ -300,12 +302,14 @@ namespace track
 	           
 				if(File.Exists(trackFileName))
 				{
-					StreamReader SR=new StreamReader(trackFileName);
-					while((s=SR.ReadLine())!=null)
+					using(StreamReader SR=new StreamReader(trackFileName))
 					{
-						emails[i++] = s.Split(new char[]{'\t'})[1];
+						while((s=SR.ReadLine())!=null)
+						{
+							emails[i++] = s.Split(new char[]{'\t'})[1];
+						}
+						SR.Close();
 					}
-					SR.Close();
 				}
 				
 			}
