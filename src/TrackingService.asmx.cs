@@ -53,11 +53,9 @@ namespace track
 				olecmdGetId = new OleDbCommand ( "SELECT Max(ID) FROM Account", Connection) ;
 			}
 			
-			int lastID ;
 			lock(Connection)
 			{
-				lastID = Convert.ToInt32(olecmdGetId.ExecuteScalar());
-				return lastID;
+				return Convert.ToInt32(olecmdGetId.ExecuteScalar());
 			}
 		}
 		

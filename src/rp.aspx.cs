@@ -68,10 +68,7 @@ namespace track
 				{
 					if(s_r=="1")
 					{
-						string s = "";
-						
-						Response.Write(s);
-	 
+						Response.Write("");
 					}
 					else if (s_r=="2")
 					{
@@ -115,7 +112,7 @@ namespace track
 			if(mime==null)
 			{
 				mime = "application/octet-stream";
-			};
+			}
 			FileStream fs = null;
 			try
 			{
